@@ -145,6 +145,7 @@ namespace PostgreSqlController.Postgresql
             finally
             {
                 if (transaction != null) { transaction.Dispose(); }
+                transaction = null;
                 GC.Collect();
             }
         }
@@ -172,6 +173,7 @@ namespace PostgreSqlController.Postgresql
             finally
             {
                 if (transaction != null) { transaction.Dispose(); }
+                transaction = null;
                 GC.Collect();
             }
         }
