@@ -72,8 +72,9 @@ namespace PostgreSqlController.Postgresql
             }
 
             // Runs on every call, not just the first, so a repeated Dispose is harmless because
-            // connection is then null.
-            if (connection != null)
+            // connection is then null. The finalizer leaves the connection alone: it may already
+            // be finalized, and an exception on the finalizer thread would end the process.
+            if (disposing && connection != null)
             {
                 connection.Close();
                 connection.Dispose();
@@ -128,7 +129,7 @@ namespace PostgreSqlController.Postgresql
                 // Each call opens its own transaction, so a single statement is committed at once
                 // and is not part of any caller-held transaction.
                 transaction = connection.BeginTransaction();
-                var npgsqlcommand = command.ToExecutableCommand(ref connection, ref transaction);
+                using var npgsqlcommand = command.ToExecutableCommand(ref connection, ref transaction);
                 npgsqlcommand.ExecuteNonQuery();
                 transaction.Commit();
             }
@@ -138,7 +139,9 @@ namespace PostgreSqlController.Postgresql
                 // nothing to roll back.
                 if (transaction != null)
                 {
-                    transaction.Rollback();
+                    // A failed Commit or a lost connection has already ended the transaction; a
+                    // Rollback that fails then must not hide the exception that caused it.
+                    try { transaction.Rollback(); } catch (Exception) { }
                 }
                 throw exception;
             }
@@ -160,14 +163,14 @@ namespace PostgreSqlController.Postgresql
                 {
                     // Enumeration happens inside the try, so an exception thrown by a lazy
                     // sequence also triggers the rollback.
-                    var npgsqlcommand = command.ToExecutableCommand(ref connection, ref transaction);
+                    using var npgsqlcommand = command.ToExecutableCommand(ref connection, ref transaction);
                     npgsqlcommand.ExecuteNonQuery();
                 }
                 transaction.Commit();
             }
             catch (Exception exception)
             {
-                if (transaction != null) transaction.Rollback();
+                if (transaction != null) { try { transaction.Rollback(); } catch (Exception) { } }
                 throw exception;
             }
             finally
